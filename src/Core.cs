@@ -57,9 +57,9 @@ namespace ElreRio
         // Copies this program into dir and returns the copy's path.
         private static string CopySelf(string dir)
         {
-            string from = Path.GetDirectoryName(typeof(Core).Assembly.Location), exe = Path.Combine(dir, Config.PkgName + ".exe");
-            File.Copy(typeof(Core).Assembly.Location, exe, true);
-            File.Copy(Path.Combine(from, "BouncyCastle.Cryptography.dll"), Path.Combine(dir, "BouncyCastle.Cryptography.dll"), true);
+            string self = typeof(Core).Assembly.Location, exe = Path.Combine(dir, Config.PkgName + ".exe");
+            File.Copy(self, exe, true);
+            File.Copy(Path.Combine(Path.GetDirectoryName(self), "BouncyCastle.Cryptography.dll"), Path.Combine(dir, "BouncyCastle.Cryptography.dll"), true);
             return exe;
         }
 
