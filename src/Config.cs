@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-
 namespace ElreRio
 {
     internal static class Config
